@@ -1,0 +1,82 @@
+using Quartz;
+using System;
+using System.Net.Http;
+using KravMagaMobile.DAL;
+using System.Web.Configuration;
+using System.Linq;
+using Newtonsoft.Json;
+using System.Collections.Generic;
+using KravMagaMobile.BLL.Models;
+
+namespace KravMagaMobile
+{
+    public class Job : IJob
+    {
+        KravMagaEntities ctx = new KravMagaEntities();
+        public void Execute(IJobExecutionContext context)
+        {
+            try
+            {
+                List<NotificationData> notificationDatas = ctx.km_notification.Select(nt => new NotificationData { Message = nt.Message, Date = nt.PublishedOn.Value, UserId = nt.UserId.Value }).ToList();
+
+                if (notificationDatas != null && notificationDatas.Count > 0)
+                {
+                    foreach (var notification in notificationDatas)
+                    {
+                        FireBase firebase = ctx.km_firebase_data.Where(firebase1 => firebase1.UserId == notification.UserId)
+                            .Select(firebase1 => new FireBase { DeviceId = firebase1.DeviceId, UserId = firebase1.UserId.Value, UserType = firebase1.UserType })
+                            .FirstOrDefault();
+
+                        if (firebase != null)
+                        {
+                            NotifyAsync(firebase.DeviceId, "Krav Maga Notification", notification.Message);
+                        }
+                    }
+                }
+            }
+            catch
+            {
+
+            }
+        }
+
+        public bool NotifyAsync(string to, string title, string body)
+        {
+
+            try
+            {
+                string serverKey = $"key={WebConfigurationManager.AppSettings["ServerKey"].ToString()}";
+
+                string senderId = $"id={WebConfigurationManager.AppSettings["SenderId"].ToString()}";
+
+                var data = new
+                {
+                    to, // Recipient device token
+                    notification = new { title, body }
+                };
+                string jsonData = JsonConvert.SerializeObject(data);
+
+                using (var request = new HttpRequestMessage(HttpMethod.Post, "https://fcm.googleapis.com/fcm/send"))
+                {
+                    request.Headers.TryAddWithoutValidation("Authorization", serverKey);
+                    request.Headers.TryAddWithoutValidation("Sender", senderId);
+                    request.Content = new StringContent(jsonData, System.Text.Encoding.UTF8, "application/json");
+
+                    using (var client = new HttpClient())
+                    {
+                        var result = client.SendAsync(request);
+
+                        if (result.Result.IsSuccessStatusCode)
+                        {
+                            return true;
+                        }
+                    }
+                }
+
+            }
+            catch (Exception) { }
+
+            return false;
+        }
+    }
+}

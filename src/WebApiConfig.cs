@@ -1,0 +1,42 @@
+using KravMagaMobile.ModelBinders;
+using Newtonsoft.Json.Serialization;
+using System.Web.Http;
+using System.Web.Http.Cors;
+
+namespace KravMagaMobile
+{
+    public static class WebApiConfig
+    {
+        #region Methods (1) 
+
+        // Public Methods (1) 
+
+        public static HttpConfiguration Register(HttpConfiguration config)
+        {
+            config.MapHttpAttributeRoutes();
+
+            config.Routes.MapHttpRoute(name: "DefaultApi",
+                                       routeTemplate: "api/{controller}/{id}",
+                                       defaults: new { id = RouteParameter.Optional });
+
+
+            config.ParameterBindingRules.Add(param =>
+            {
+                if (param.ParameterType == typeof(int) && param.ParameterName == "userId")
+                    return new UserIdModelBinder(param);
+                return null;
+            }
+            );
+
+            //Cors
+            EnableCorsAttribute cors = new EnableCorsAttribute("*", "*", "*", "*");
+            config.EnableCors(cors);
+
+            config.Formatters.JsonFormatter.SerializerSettings.ContractResolver = new CamelCasePropertyNamesContractResolver();
+            return config;
+        }
+
+        #endregion Methods 
+
+    }
+}
