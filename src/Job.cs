@@ -13,7 +13,7 @@ namespace KravMagaMobile
     public class Job : IJob
     {
         KravMagaEntities ctx = new KravMagaEntities();
-        public void Execute(IJobExecutionContext context)
+        public System.Threading.Tasks.Task Execute(IJobExecutionContext context)
         {
             try
             {
@@ -38,6 +38,7 @@ namespace KravMagaMobile
             {
 
             }
+            return System.Threading.Tasks.Task.CompletedTask;
         }
 
         public bool NotifyAsync(string to, string title, string body)
@@ -56,7 +57,7 @@ namespace KravMagaMobile
                 };
                 string jsonData = JsonConvert.SerializeObject(data);
 
-                using (var request = new HttpRequestMessage(HttpMethod.Post, "https://fcm.googleapis.com/fcm/send"))
+                using (var request = new HttpRequestMessage(HttpMethod.Post, WebConfigurationManager.AppSettings["PushSendURL"]))
                 {
                     request.Headers.TryAddWithoutValidation("Authorization", serverKey);
                     request.Headers.TryAddWithoutValidation("Sender", senderId);

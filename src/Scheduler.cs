@@ -9,7 +9,7 @@ namespace KravMagaMobile
         public void Start(string date)
         {
             // get a scheduler
-            IScheduler sched = StdSchedulerFactory.GetDefaultScheduler();
+            IScheduler sched = StdSchedulerFactory.GetDefaultScheduler().Result;
             sched.Start();
 
             // define the job and tie it to our Job class

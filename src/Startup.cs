@@ -6,7 +6,6 @@ using System.Web.Http;
 using KravMagaMobile.DAL;
 using Microsoft.Owin;
 using Microsoft.Owin.Cors;
-using Microsoft.Owin.Extensions;
 using Microsoft.Owin.Security.OAuth;
 using Owin;
 using Ninject;

@@ -1,6 +1,5 @@
 using System.Web.Http;
 using KravMagaMobile.BLL.Services.interfaces;
-using Microsoft.AspNet.Identity;
 
 namespace KravMagaMobile.Controllers
 {

@@ -183,10 +183,10 @@ namespace KravMagaMobile.Controllers
                     bool IsGit = Manager != null ? Manager.IS_GIT : false;
 
 
-                    List<Models.Tests> testModels = contex.km_tests.Where(r => r.IS_TEMP == true && (r.PROTECTED == false || Role >= 3)).OrderBy(r => r.NAME).ToList().Select(p => new Models.Tests(p)).ToList();
+                    List<Models.Tests> testModels = contex.km_tests.Where(r => r.IS_TEMP == true && (r.PROTECTED == false || Role >= 3)).OrderBy(r => r.NAME).ToList().Select(p => new Models.Tests(p, null)).ToList();
                     List<Models.Centers> centers = contex.v_centerscountries.Where(r => (r.COUNTRY == Instructor.COUNTRY || IsGit) && r.LANG == Lang).ToList().Select(p => new Models.Centers(p)).ToList();
 
-                    IEnumerable<KravMagaMobile.Models.Instructor> instructors = contex.km_instructors.OrderBy(p => p.F_NAME + p.L_NAME).Select(p => new KravMagaMobile.Models.Instructor { ID = p.ID, F_NAME = p.F_NAME, L_NAME = p.L_NAME, EMAIL = p.EMAIL });
+                    IEnumerable<KravMagaMobile.Models.Instructor> instructors = contex.km_instructors.OrderBy(p => p.F_NAME + p.L_NAME).Select(p => new KravMagaMobile.Models.Instructor { ID = p.ID, F_NAME = p.F_NAME, L_NAME = p.L_NAME, EMAIL = p.EMAIL, COUNTRY = p.COUNTRY });
                     instructors = (Manager != null) ? instructors.Where(p => p.COUNTRY == Manager.COUNTRY || Manager.IS_GIT).ToList() : instructors.Where(p => p.ID == InsId).ToList();
                     foreach (var Template in testModels)
                     {

@@ -91,7 +91,7 @@ namespace KravMaga.Controllers
 
                                     Request["InvoiceHead.Email"] = km.EMAIL;
                                 }
-                                var res = await PostDic(Request, "https://secure.cardcom.solutions/Interface/LowProfile.aspx");
+                                var res = await PostDic(Request, WebConfigurationManager.AppSettings["LowProfileURL"]);
 
                                 var s = res;
 
@@ -198,7 +198,7 @@ namespace KravMaga.Controllers
 
                     Request["InvoiceHead.Email"] = payment.Email;
                 }
-                var res = await PostDic(Request, "https://secure.cardcom.solutions/Interface/LowProfile.aspx");
+                var res = await PostDic(Request, WebConfigurationManager.AppSettings["LowProfileURL"]);
 
                 var s = res;
 
@@ -244,7 +244,7 @@ namespace KravMaga.Controllers
                     var user = WebConfigurationManager.AppSettings["APIUserName"].ToString();
 
                     // Get the transaction information.
-                    string GetURL = string.Format("https://secure.cardcom.solutions/Interface/BillGoldGetLowProfileIndicator.aspx?terminalnumber={0}&username={1}&lowprofilecode={2}", terminalnumber, user, lowprofilecode);
+                    string GetURL = string.Format(WebConfigurationManager.AppSettings["IndicatorURL"] + "?terminalnumber={0}&username={1}&lowprofilecode={2}", terminalnumber, user, lowprofilecode);
 
                     var responseResult = await httpClient.GetAsync(GetURL);
 
