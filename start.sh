@@ -16,8 +16,10 @@ if ! mysqladmin ping -s >/dev/null 2>&1; then
   setsid mysqld_safe --bind-address=127.0.0.1 --port=3306 >"$RUN/mariadb.log" 2>&1 < /dev/null &
   wait_port 3306
 fi
+# MySql.Data 6.9 can't read the collations that MariaDB lists without an id
+mysql -e "SET GLOBAL old_mode='NO_NULL_COLLATION_IDS'"
 if ! mysql -e 'USE kravmaga' 2>/dev/null; then
-  mysql -e "CREATE DATABASE kravmaga CHARACTER SET utf8;
+  mysql -e "CREATE DATABASE kravmaga CHARACTER SET utf8mb4;
     CREATE USER IF NOT EXISTS kravmaga@'127.0.0.1' IDENTIFIED BY 'kravmaga';
     CREATE USER IF NOT EXISTS kravmaga@localhost IDENTIFIED BY 'kravmaga';
     GRANT ALL ON kravmaga.* TO kravmaga@localhost;
