@@ -4,7 +4,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 ROOT=$PWD RUN=$PWD/.run
-mkdir -p "$RUN/maildir" "$RUN/nginx"
+mkdir -p "$RUN"/maildir/{tmp,new,cur} "$RUN/nginx"
 up() { (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null; }
 wait_port() { for _ in $(seq 60); do up "$1" && return 0; sleep 1; done; echo "port $1 did not open" >&2; return 1; }
 
@@ -24,10 +24,11 @@ if ! mysql -e 'USE kravmaga' 2>/dev/null; then
     CREATE USER IF NOT EXISTS kravmaga@localhost IDENTIFIED BY 'kravmaga';
     GRANT ALL ON kravmaga.* TO kravmaga@localhost;
     GRANT ALL ON kravmaga.* TO kravmaga@'127.0.0.1';"
-  mysql kravmaga < db/schema.sql
+  mysql --default-character-set=utf8mb4 kravmaga < db/schema.sql
 fi
 
-up 2525 || setsid /usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:2525 -c aiosmtpd.handlers.Mailbox "$RUN/maildir" >"$RUN/smtp.log" 2>&1 < /dev/null &
+# the SMTP sink, taking lines of any length as the results mail has them
+up 2525 || setsid /usr/bin/python3 -c 'import aiosmtpd.smtp, aiosmtpd.main; aiosmtpd.smtp.SMTP.line_length_limit = 1 << 20; aiosmtpd.main.main()' -n -l 127.0.0.1:2525 -c aiosmtpd.handlers.Mailbox "$RUN/maildir" >"$RUN/smtp.log" 2>&1 < /dev/null &
 up 8091 || setsid /usr/bin/python3 stubs/servers/payment_gateway.py 8091 >"$RUN/gateway.log" 2>&1 < /dev/null &
 up 8092 || setsid /usr/bin/python3 stubs/servers/push_service.py 8092 >"$RUN/push.log" 2>&1 < /dev/null &
 if ! up 9000; then

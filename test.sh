@@ -9,5 +9,5 @@ if ! dpkg -s $packages >/dev/null 2>&1; then
 fi
 dotnet build src -nologo -v q
 ./start.sh
-mysql kravmaga < tests/seed.sql
+mysql --default-character-set=utf8mb4 kravmaga < tests/seed.sql
 dotnet test tests -nologo

@@ -100,7 +100,6 @@ namespace KravMagaMobile.Controllers
                 mail.To.Add(user.EMAIL);
                 mail.Subject = "Reset Password";
                 mail.Body = "<html><head><title>Password Reset</title></head><body><p>Hello " + user.F_NAME + ",</p><p>You have requesed for reset the password. </p><p>Please Click on below link.</p><p><a href='" + resetUrl.Replace("{token}", enryptedToken) + "'>Click Here</a></p><p>Regards,Admin</p></body></html>";
-                client.ServicePoint.MaxIdleTime = 1;
                 client.Port = port; // Port  
                 client.UseDefaultCredentials = false;
                 client.Credentials = new System.Net.NetworkCredential(from, password);

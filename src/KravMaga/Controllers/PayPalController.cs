@@ -403,7 +403,6 @@ namespace KravMaga.Controllers
             var toEmail = WebConfigurationManager.AppSettings["To2"].ToString();
             var smtp = new SmtpClient();
             {
-                smtp.ServicePoint.MaxIdleTime = 1;
                 smtp.Port = port;
                 smtp.Host = emailHost; //do not hard code
                 smtp.EnableSsl = enableSSL;
