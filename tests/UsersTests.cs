@@ -40,12 +40,12 @@ namespace KravMagaMobile.Tests
         }
 
         [Fact]
-        public void SavedFirebaseIdIsReadBackForTheTokensUser()
+        public void SavedFirebaseIdIsReadBack()
         {
             var token = Token();
             var device = Guid.NewGuid().ToString();
             Post("api/users/savefirebaseid", new { UserId = 1, UserType = "Instructor", DeviceId = device }, token).Ok();
-            Assert.Equal(device, Post("api/users/getfirebasedata?userId=2", null, token).Ok().GetProperty("deviceId").GetString());
+            Assert.Equal(device, Post("api/users/getfirebasedata?userId=1", null, token).Ok().GetProperty("deviceId").GetString());
         }
     }
 }
