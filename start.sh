@@ -28,12 +28,16 @@ if ! mysql -e 'USE kravmaga' 2>/dev/null; then
 fi
 
 # the SMTP sink, taking lines of any length as the results mail has them
-up 2525 || setsid /usr/bin/python3 -c 'import aiosmtpd.smtp, aiosmtpd.main; aiosmtpd.smtp.SMTP.line_length_limit = 1 << 20; aiosmtpd.main.main()' -n -l 127.0.0.1:2525 -c aiosmtpd.handlers.Mailbox "$RUN/maildir" >"$RUN/smtp.log" 2>&1 < /dev/null &
-up 8091 || setsid /usr/bin/python3 stubs/servers/payment_gateway.py 8091 >"$RUN/gateway.log" 2>&1 < /dev/null &
-up 8092 || setsid /usr/bin/python3 stubs/servers/push_service.py 8092 >"$RUN/push.log" 2>&1 < /dev/null &
+if ! up 2525; then
+  setsid /usr/bin/python3 -c 'import aiosmtpd.smtp, aiosmtpd.main; aiosmtpd.smtp.SMTP.line_length_limit = 1 << 20; aiosmtpd.main.main()' \
+    -n -l 127.0.0.1:2525 -c aiosmtpd.handlers.Mailbox "$RUN/maildir" >"$RUN/smtp.log" 2>&1 < /dev/null &
+fi
+up 8091 || { setsid /usr/bin/python3 stubs/servers/payment_gateway.py 8091 >"$RUN/gateway.log" 2>&1 < /dev/null & }
+up 8092 || { setsid /usr/bin/python3 stubs/servers/push_service.py 8092 >"$RUN/push.log" 2>&1 < /dev/null & }
 if ! up 9000; then
-  (cd src && MONO_IOMAP=all setsid fastcgi-mono-server4 /applications=/:"$ROOT/src" /socket=tcp:127.0.0.1:9000 \
-    >"$RUN/mono.log" 2>&1 < /dev/null &)
+  cd src
+  MONO_IOMAP=all setsid fastcgi-mono-server4 /applications=/:"$ROOT/src" /socket=tcp:127.0.0.1:9000 >"$RUN/mono.log" 2>&1 < /dev/null &
+  cd "$ROOT"
 fi
 if ! up 8080; then
   cat >"$RUN/nginx/nginx.conf" <<CONF
@@ -56,7 +60,7 @@ http {
   }
 }
 CONF
-  nginx -c "$RUN/nginx/nginx.conf" -p "$RUN/nginx"
+  nginx -c "$RUN/nginx/nginx.conf" -p "$RUN/nginx" >/dev/null 2>&1 < /dev/null
 fi
 wait_port 2525; wait_port 8091; wait_port 8092; wait_port 9000; wait_port 8080
 echo "Back end at http://127.0.0.1:8080/ (mail in $RUN/maildir)"

@@ -68,6 +68,7 @@ namespace KravMagaMobile.Tests
             Assert.Contains("Cc: admin@kravmaga.local", eli);
             Assert.Contains("Guard too low", eli);
             Assert.Contains("A2<div></div>Punch", eli);
+            Assert.Contains("Elbow out", eli);
             Assert.Contains("Eli Katz / Total Points: 83.00 - pass conditionally", eli);
             var gal = WaitForMail(since, m => m.Contains("X-RcptTo: gal@example.test"));
             Assert.Contains("Gal Ron / Total Points: 100.00 - fail", gal);

@@ -29,10 +29,10 @@ INSERT INTO km_test_levels (ID, TEST_ID, NAME, CODE, RATE, SORT) VALUES
   (11, 1, 'Kick', 'A1', 5, 1), (12, 1, 'Punch', 'A2', 12, 2), (21, 2, 'Kick', 'A1', 5, 1), (22, 2, 'Punch', 'A2', 12, 2);
 INSERT INTO km_test_level_data (TEST_LEVEL_ID, LANG, NAME, DESCRIPTION) VALUES
   (11, 1, 'Kick', 'Front kick'), (12, 1, 'Punch', 'Straight punch'), (21, 1, 'Kick', 'Front kick'), (22, 1, 'Punch', 'Straight punch');
-INSERT INTO km_test_level_fails (ID, TEST_LEVEL_ID, NAME, SORT) VALUES (111, 11, 'Low guard', 1), (112, 11, 'Wrong foot', 2), (211, 21, 'Low guard', 1);
+INSERT INTO km_test_level_fails (ID, TEST_LEVEL_ID, NAME, SORT) VALUES (111, 11, 'Low guard', 1), (112, 11, 'Wrong foot', 2), (211, 21, 'Low guard', 1), (221, 22, 'Elbow out', 1);
 INSERT INTO km_test_level_fail_data (TEST_LEVEL_FAIL_ID, LANG, NAME) VALUES
-  (111, 1, 'Low guard'), (112, 1, 'Wrong foot'), (112, 2, 'Mauvais pied'), (211, 1, 'Low guard');
+  (111, 1, 'Low guard'), (112, 1, 'Wrong foot'), (112, 2, 'Mauvais pied'), (211, 1, 'Low guard'), (221, 1, 'Elbow out');
 INSERT INTO km_test_student (ID, TEST_ID, STUDENT_ID, PRESENT, SHIRT_NUM, FAIL) VALUES (1, 2, 1, 1, 7, 0), (2, 2, 2, 1, 8, 1), (3, 3, 2, 0, 9, 0);
 INSERT INTO km_test_student_results (TEST_ID, TEST_STUDENT_ID, TEST_LEVEL_ID, TEST_LEVEL_FAIL_ID, FREE_TEXT, PASSED, FAIL) VALUES
-  (2, 1, 21, 211, 'Guard too low', 0, 0), (2, 1, 22, 0, '', 0, 0), (2, 2, 21, 0, '', 1, 0);
+  (2, 1, 21, 211, 'Guard too low', 0, 0), (2, 1, 22, 221, '', 0, 0), (2, 2, 21, 0, '', 1, 0);
 SET FOREIGN_KEY_CHECKS = 1;

@@ -560,7 +560,7 @@ namespace KravMagaMobile.Controllers
                                 sb.Append("<div style=\"float:left;width:70px;border-right:1px solid #B0B2BB;min-height:50px;display:table;\"><div style=\"display:table-cell;vertical-align:middle;min-height:50px;\">" + (SubItem.FAIL ? "Fail" : "Mistake") + "</div></div>");
                                 if (reason == null || reason == "")
                                 {
-                                    var levels = contex.km_test_levels.Where(r => r.ID == SubItem.TEST_LEVEL_FAIL_ID).FirstOrDefault();
+                                    var levels = contex.km_test_level_fails.Where(r => r.ID == SubItem.TEST_LEVEL_FAIL_ID).FirstOrDefault();
                                     if(levels != null)
                                     {
                                         reason = levels.NAME;
