@@ -29,7 +29,7 @@ namespace KravMagaMobile.Tests
         }
 
         [Fact]
-        public void V2ResetForAUserThatIsGoneIsRefused()
+        public void V2ResetForAUserThatIsGoneOrAForgedTokenIsRefused()
         {
             var since = DateTime.UtcNow;
             var name = "gone" + Guid.NewGuid().ToString("N").Substring(0, 8);
@@ -40,6 +40,19 @@ namespace KravMagaMobile.Tests
             var response = Post("api/master/v2/ResetPassword", new { passwordToken = token, newPassword = "x" });
             Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
             Assert.Equal("User not available", response.Json().GetProperty("message").GetString());
+
+            // tokens that no reset mail made: too short for MachineKey, and 48 bytes of noise
+            var noise = new byte[48];
+            new Random().NextBytes(noise);
+            foreach (var forged in new[] { "bm90LWEtdG9rZW4=", Convert.ToBase64String(noise) })
+            {
+                var bad = new { passwordToken = forged, newPassword = "forged-" + name };
+                response = Post("api/master/v2/ResetPassword", bad);
+                Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+                Assert.Equal("User not available", response.Json().GetProperty("message").GetString());
+                Post("api/master/ResetPassword", bad).Ok();
+            }
+            Assert.Equal("0", Sql($"SELECT (SELECT COUNT(*) FROM km_instructors WHERE PASSWORD = 'forged-{name}') + (SELECT COUNT(*) FROM km_managers WHERE PASSWORD = 'forged-{name}')"));
         }
 
         [Fact]

@@ -794,6 +794,10 @@ namespace KravMagaMobile.Controllers
             {
                 return "";
             }
+            catch (Exception e) when (e is ArgumentException || e is NullReferenceException)
+            {
+                return "";
+            }
         }
 
         public string EnryptString(string strEncrypted)
