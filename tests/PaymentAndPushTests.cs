@@ -19,11 +19,27 @@ namespace KravMagaMobile.Tests
         [Fact]
         public void InstructorPaymentAnswersTheGatewaysOrderUnlessAlreadyBought()
         {
+            var name = "buyer" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            Sql($"INSERT INTO km_instructors (F_NAME, EMAIL, USERNAME, PASSWORD) VALUES ('Noa', '{name}@example.test', '{name}', 'p')");
+            var id = Sql($"SELECT ID FROM km_instructors WHERE USERNAME = '{name}'");
             var payment = new { Amount = "25", ProductName = "Videos", Language = "en" };
-            var order = Post("api/v2/payment", payment, Token()).Ok();
-            Assert.False(string.IsNullOrEmpty(order.GetProperty("orderId").GetString()));
+            var order = Post("api/v2/payment", payment, Token(name, "p")).Ok();
+            var orderId = order.GetProperty("orderId").GetString();
+            Assert.False(string.IsNullOrEmpty(orderId));
             Assert.StartsWith("http://127.0.0.1:8091/", order.GetProperty("url").GetString());
             Assert.Equal("ALREDYPURCHES", Post("api/v2/payment", payment, Token("inst2", "pass2")).Ok().GetString());
+
+            // the gateway's indicator call names the instructor by userId; only a paid order marks the purchase
+            var notify = $"api/NotifyURL?userId={id}&terminalnumber=1000&lowprofilecode={orderId}&Operation=1";
+            Get(notify).Ok();
+            Thread.Sleep(2000);
+            Assert.Equal("0", Sql($"SELECT OK_DOWNLOAD FROM km_instructors WHERE ID = {id}"));
+            var since = DateTime.UtcNow;
+            new HttpClient().PostAsync("http://127.0.0.1:8091/test/pay?lowprofilecode=" + orderId, null).Result.EnsureSuccessStatusCode();
+            Get(notify).Ok();
+            Assert.Equal("1", WaitFor(() => Sql($"SELECT OK_DOWNLOAD FROM km_instructors WHERE ID = {id}"), "1"));
+            Assert.Contains("Subject: Payment Success", WaitForMail(since, m => m.Contains($"X-RcptTo: {name}@example.test")));
+            Assert.Equal("ALREDYPURCHES", Post("api/v2/payment", payment, Token(name, "p")).Ok().GetString());
         }
 
         [Fact]

@@ -230,11 +230,11 @@ namespace KravMaga.Controllers
         [HttpGet]
         [Route("NotifyURL")]
         [AllowAnonymous]
-        public async void UpdatePaymentStatus([FromUri] string terminalnumber, [FromUri] string lowprofilecode, [FromUri] string Operation, [FromUri] string email)
+        public async void UpdatePaymentStatus([FromUri] string terminalnumber, [FromUri] string lowprofilecode, [FromUri] string Operation, [FromUri] string email = null, [FromUri] int userId = 0)
         {
             try
             {
-                if (!string.IsNullOrEmpty(lowprofilecode) && !string.IsNullOrEmpty(email))
+                if (!string.IsNullOrEmpty(lowprofilecode) && (!string.IsNullOrEmpty(email) || userId > 0))
                 {
                     ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
@@ -254,9 +254,13 @@ namespace KravMaga.Controllers
 
                     var responseParams = new NameValueCollection(HttpUtility.ParseQueryString(s));
 
-                    if (responseParams["OperationResponse"] == "0")
+                    if (responseParams["OperationResponse"] == "0" && !string.IsNullOrEmpty(email))
                     {
                         UpdatePaymentSucess(email, lowprofilecode);
+                    }
+                    else if (responseParams["OperationResponse"] == "0")
+                    {
+                        PaymentSucess(userId);
                     }
                 }
             }
