@@ -254,13 +254,16 @@ namespace KravMaga.Controllers
 
                     var responseParams = new NameValueCollection(HttpUtility.ParseQueryString(s));
 
-                    if (responseParams["OperationResponse"] == "0" && !string.IsNullOrEmpty(email))
+                    if (responseParams["OperationResponse"] == "0")
                     {
-                        UpdatePaymentSucess(email, lowprofilecode);
-                    }
-                    else if (responseParams["OperationResponse"] == "0")
-                    {
-                        PaymentSucess(userId);
+                        if (!string.IsNullOrEmpty(email))
+                        {
+                            UpdatePaymentSucess(email, lowprofilecode);
+                        }
+                        else
+                        {
+                            PaymentSucess(userId);
+                        }
                     }
                 }
             }
