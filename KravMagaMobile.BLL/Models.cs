@@ -36,6 +36,7 @@ namespace KravMagaMobile.BLL.Models
 
     public class NotificationData
     {
+        public int Id { get; set; }
         public int UserId { get; set; }
         public string Message { get; set; }
         public DateTime Date { get; set; }

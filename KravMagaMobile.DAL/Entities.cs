@@ -244,6 +244,7 @@ namespace KravMagaMobile.DAL
         public string UserType { get; set; }
         public string Message { get; set; }
         public DateTime? PublishedOn { get; set; }
+        public bool IS_SENT { get; set; }
     }
 
     public class km_firebase_data

@@ -40,7 +40,8 @@ CREATE TABLE km_test_student_results (ID int NOT NULL AUTO_INCREMENT PRIMARY KEY
 CREATE TABLE km_file_upload (ID int NOT NULL AUTO_INCREMENT PRIMARY KEY, RESULT_ID int NOT NULL, FILE_URL varchar(255), FILE_TYPE varchar(100)) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
 CREATE TABLE km_payment (ID int NOT NULL AUTO_INCREMENT PRIMARY KEY, email varchar(255), firstname varchar(255), lastname varchar(255), amount varchar(50),
   currency varchar(10), orderid varchar(255), paymentstatus int NOT NULL DEFAULT 0, paymentdate datetime NOT NULL DEFAULT CURRENT_TIMESTAMP) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
-CREATE TABLE km_notification (ID int NOT NULL AUTO_INCREMENT PRIMARY KEY, UserId int NULL, UserType varchar(20), Message text, PublishedOn datetime NULL) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+CREATE TABLE km_notification (ID int NOT NULL AUTO_INCREMENT PRIMARY KEY, UserId int NULL, UserType varchar(20), Message text, PublishedOn datetime NULL,
+  IS_SENT tinyint(1) NOT NULL DEFAULT 0) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
 CREATE TABLE km_firebase_data (ID int NOT NULL AUTO_INCREMENT PRIMARY KEY, UserId int NULL, UserType varchar(20), DeviceId varchar(255)) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
 CREATE TABLE km_groups (ID int NOT NULL AUTO_INCREMENT PRIMARY KEY, GROUP_NAME varchar(255), DESCRIPTION text, INSTRUCTOR_ID int NOT NULL DEFAULT 0) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
 CREATE TABLE km_group_students (ID int NOT NULL AUTO_INCREMENT PRIMARY KEY, GROUP_ID int NOT NULL, STUDENT_ID int NOT NULL) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;

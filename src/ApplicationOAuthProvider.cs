@@ -38,6 +38,7 @@ namespace KravMagaMobile
             if (response == null)
             {
                 context.SetError("invalid_grant", "The username or password is incorrect.");
+                provider.Release();
 
                 return Task.FromResult<object>(response);
             }

@@ -39,6 +39,7 @@ namespace KravMagaMobile
             if (user == null)
             {
                 context.SetError("invalid_grant", "Email not exist");
+                authService.Release();
                 return Task.FromResult<object>(user);
             }
 

@@ -17,7 +17,7 @@ namespace KravMagaMobile
         {
             try
             {
-                List<NotificationData> notificationDatas = ctx.km_notification.Select(nt => new NotificationData { Message = nt.Message, Date = nt.PublishedOn.Value, UserId = nt.UserId.Value }).ToList();
+                List<NotificationData> notificationDatas = ctx.km_notification.Where(nt => !nt.IS_SENT).Select(nt => new NotificationData { Id = nt.ID, Message = nt.Message, Date = nt.PublishedOn.Value, UserId = nt.UserId.Value }).ToList();
 
                 if (notificationDatas != null && notificationDatas.Count > 0)
                 {
@@ -27,9 +27,10 @@ namespace KravMagaMobile
                             .Select(firebase1 => new FireBase { DeviceId = firebase1.DeviceId, UserId = firebase1.UserId.Value, UserType = firebase1.UserType })
                             .FirstOrDefault();
 
-                        if (firebase != null)
+                        if (firebase != null && NotifyAsync(firebase.DeviceId, "Krav Maga Notification", notification.Message))
                         {
-                            NotifyAsync(firebase.DeviceId, "Krav Maga Notification", notification.Message);
+                            ctx.km_notification.Find(notification.Id).IS_SENT = true;
+                            ctx.SaveChanges();
                         }
                     }
                 }
@@ -37,6 +38,10 @@ namespace KravMagaMobile
             catch
             {
 
+            }
+            finally
+            {
+                ctx.Dispose();
             }
             return System.Threading.Tasks.Task.CompletedTask;
         }

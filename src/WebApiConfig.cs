@@ -1,7 +1,6 @@
 using KravMagaMobile.ModelBinders;
 using Newtonsoft.Json.Serialization;
 using System.Web.Http;
-using System.Web.Http.Cors;
 
 namespace KravMagaMobile
 {
@@ -27,10 +26,6 @@ namespace KravMagaMobile
                 return null;
             }
             );
-
-            //Cors
-            EnableCorsAttribute cors = new EnableCorsAttribute("*", "*", "*", "*");
-            config.EnableCors(cors);
 
             config.Formatters.JsonFormatter.SerializerSettings.ContractResolver = new CamelCasePropertyNamesContractResolver();
             return config;

@@ -60,6 +60,10 @@ namespace KravMagaMobile.Tests
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             Assert.Contains("http://app.example.test", response.Headers.GetValues("Access-Control-Allow-Origin"));
             Assert.Contains("authorization", response.Headers.GetValues("Access-Control-Allow-Headers"));
+
+            var get = new HttpRequestMessage(HttpMethod.Get, "api/countries?lang=1");
+            get.Headers.Add("Origin", "http://app.example.test");
+            Assert.Equal(new[] { "http://app.example.test" }, Http.Send(get).Headers.GetValues("Access-Control-Allow-Origin"));
         }
     }
 }

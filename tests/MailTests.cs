@@ -56,17 +56,16 @@ namespace KravMagaMobile.Tests
         }
 
         [Fact]
-        public void V2ForgetPasswordMailsThePasswordAndV2ResetChangesAManagers()
+        public void V2ForgetPasswordMailsAResetLinkAndV2ResetChangesAManagers()
         {
             var since = DateTime.UtcNow;
-            Get("api/master/forgetPassword?userName=mgr2").Ok();
-            var link = WaitForMail(since, m => m.Contains("To: ido@example.test") && m.Contains("Subject: Reset Password"));
+            Assert.True(Get("api/master/v2/forgetPassword?userName=mgr2").Ok().GetProperty("status").GetBoolean());
+            var link = WaitForMail(since, m => m.Contains("To: ido@example.test") && m.Contains("Subject: KravMaga - Forgot Password"));
+            Assert.DoesNotContain("mpass2", link);
             var password = "new-" + Guid.NewGuid().ToString("N");
             var reset = new { passwordToken = Regex.Match(link, "token=([^']+)'").Groups[1].Value, newPassword = password };
             Assert.Equal("Password reset successfully", Post("api/master/v2/ResetPassword", reset).Ok().GetString());
-
-            Assert.True(Get("api/master/v2/forgetPassword?userName=mgr2").Ok().GetProperty("status").GetBoolean());
-            WaitForMail(since, m => m.Contains("To: ido@example.test") && m.Contains("Password:<b> " + password + "</b>"));
+            Assert.Equal(HttpStatusCode.OK, TokenResponse("Token", "mgr2", password).StatusCode);
             Assert.False(Get("api/master/v2/forgetPassword?userName=nobody").Ok().GetProperty("status").GetBoolean());
         }
 
@@ -85,6 +84,11 @@ namespace KravMagaMobile.Tests
             Assert.Contains("Eli Katz / Total Points: 83.00 - pass conditionally", eli);
             var gal = WaitForMail(since, m => m.Contains("X-RcptTo: gal@example.test"));
             Assert.Contains("Gal Ron / Total Points: 100.00 - fail", gal);
+
+            // a test with no instructor still mails its students
+            Sql("INSERT INTO km_test_student (TEST_ID, STUDENT_ID, PRESENT, SHIRT_NUM, FAIL) VALUES (5, 1, 1, 4, 0)");
+            Get("api/sync/SendStudentsEmail/5", Token()).Ok();
+            WaitForMail(since, m => m.Contains("X-RcptTo: eli@example.test") && m.Contains("Eli Katz / Total Points: 100.00 - pass"));
         }
 
         [Fact]
@@ -104,6 +108,12 @@ namespace KravMagaMobile.Tests
             Assert.Contains("avi.default@example.test", mail);
             Assert.Contains("Cc: admin@kravmaga.local", mail);
             Assert.Contains("<td>Gal</td><td>Ron</td><td>Absent</td>", mail);
+
+            // the instructor is the one who signed in, whatever the body names
+            since = DateTime.UtcNow;
+            Post("api/attendance/saveattendance", attendance, Token("inst2", "pass2")).Ok();
+            Assert.Equal("2", Sql("SELECT INSTRUCTOR_ID FROM km_attendance ORDER BY ID DESC LIMIT 1"));
+            Assert.DoesNotContain("avi@example.test", WaitForMail(since, m => m.Contains("X-RcptTo: bea@example.test")));
         }
     }
 }

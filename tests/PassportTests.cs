@@ -33,6 +33,7 @@ namespace KravMagaMobile.Tests
             var results = Send(HttpMethod.Get, "api/passport/getstudentTestResults?studentId=1", accessKey: Key).Ok();
             Assert.Contains(results.EnumerateArray(), r => r.GetProperty("freE_TEXT").GetString() == "Guard too low"
                 && r.GetProperty("levelCode").GetString() == "A1" && r.GetProperty("levelName").GetString() == "Kick");
+            Assert.All(results.EnumerateArray(), r => Assert.Equal(1, r.GetProperty("tesT_STUDENT_ID").GetInt32()));
             Assert.Equal(HttpStatusCode.BadRequest, Send(HttpMethod.Get, "api/passport/getstudentTestResults?studentId=999", accessKey: Key).StatusCode);
         }
 

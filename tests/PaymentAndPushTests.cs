@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Net.Http;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 using static KravMagaMobile.Tests.Api;
@@ -79,6 +80,8 @@ namespace KravMagaMobile.Tests
                     found = sent;
             }
             Assert.Contains("{\"to\": \"" + device + "\", \"notification\": {\"title\": \"Krav Maga Notification\", \"body\": \"" + message + "\"}", found);
+            Thread.Sleep(11000); // the job runs every ten seconds: a sent notification is not pushed again
+            Assert.Single(Regex.Matches(pushes.GetStringAsync("http://127.0.0.1:8092/messages").Result, message));
         }
     }
 }

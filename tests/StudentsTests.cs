@@ -52,6 +52,14 @@ namespace KravMagaMobile.Tests
             Assert.Equal("1\tStopped", Sql("SELECT FAIL, FREE_TEXT FROM km_test_student WHERE ID = 3"));
             var stored = Sql("SELECT f.FILE_URL FROM km_file_upload f JOIN km_test_student_results r ON r.ID = f.RESULT_ID WHERE r.TEST_STUDENT_ID = 3 ORDER BY f.ID DESC LIMIT 1");
             Assert.Equal("hello", File.ReadAllText(Path.Combine(Root, "src", "FilePath", stored)));
+
+            // no fail flag; two files of one name; a file that is not base64
+            var file = new { FILENAME = name, FILETYPE = "text/plain", FILEASBASE64 = "aGVsbG8=" };
+            var plain = new { TESTID = 3, TEST_STUDENT_ID = 3, PASSED = 1, LEVELID = 22, FILES = new[] { file, file } };
+            Post("api/sync/SyncStudentsResults", new[] { plain }, Token()).Ok();
+            Assert.Equal("1\t0\t2", Sql("SELECT r.PASSED, r.FAIL, COUNT(f.ID) FROM km_test_student_results r JOIN km_file_upload f ON f.RESULT_ID = r.ID WHERE r.TEST_STUDENT_ID = 3 AND r.TEST_LEVEL_ID = 22 GROUP BY r.ID"));
+            var broken = new { TESTID = 3, TEST_STUDENT_ID = 3, PASSED = 1, LEVELID = 22, FILES = new[] { new { FILENAME = name, FILETYPE = "text/plain", FILEASBASE64 = "not base64!" } } };
+            Assert.Equal(System.Net.HttpStatusCode.BadRequest, Post("api/sync/SyncStudentsResults", new[] { broken }, Token()).StatusCode);
         }
 
         [Fact]
@@ -70,6 +78,7 @@ namespace KravMagaMobile.Tests
             var results = Get("api/getTestResults/2", Token()).Ok();
             var eli = results.GetProperty("students").EnumerateArray().Single(s => s.GetProperty("firstName").GetString() == "Eli");
             Assert.Contains(eli.GetProperty("results").EnumerateArray(), r => r.GetProperty("levelCode").GetString() == "A1" && r.GetProperty("freeText").GetString() == "Guard too low");
+            Assert.Equal(System.Net.HttpStatusCode.Unauthorized, Get("api/getTestResults/3", Token()).StatusCode);
         }
 
         [Fact]

@@ -14,6 +14,7 @@ namespace KravMagaMobile.Tests
         {
             var students = Get("api/tests/TestStudents/2", Token()).Ok();
             Assert.Contains(students.EnumerateArray(), s => s.GetProperty("firstName").GetString() == "Eli" && s.GetProperty("present").GetBoolean());
+            Assert.Equal(HttpStatusCode.Unauthorized, Get("api/tests/TestStudents/3", Token()).StatusCode);
         }
 
         [Fact]
@@ -56,6 +57,16 @@ namespace KravMagaMobile.Tests
             Assert.Equal("A1 11 1\nA2 12 2", Sql($"SELECT CONCAT_WS(' ', CODE, TEMPLATE_ID, SORT) FROM km_test_levels WHERE TEST_ID = {id} ORDER BY SORT"));
             Assert.Equal("Low guard\nWrong foot", Sql($"SELECT f.NAME FROM km_test_level_fails f JOIN km_test_levels l ON l.ID = f.TEST_LEVEL_ID WHERE l.TEST_ID = {id} ORDER BY f.SORT"));
             Assert.Equal("1", Sql($"SELECT INSTRUCTOR_ID FROM km_test_instructor WHERE TEST_ID = {id}"));
+
+            // no level data in language 2: the levels and the language's mistakes are still copied
+            id = Post("api/tests/AddNewTest", new[] { new { TestId = 1, CenterId = 1, InstructorId = 1, Day = 5, Month = 0, Year = 2027, Lang = 2 } }, Token()).Ok()[0].GetProperty("testId").GetInt32();
+            Assert.Equal("A1 Wrong foot", Sql($"SELECT CONCAT_WS(' ', l.CODE, f.NAME) FROM km_test_levels l JOIN km_test_level_fails f ON f.TEST_LEVEL_ID = l.ID WHERE l.TEST_ID = {id}"));
+
+            // a request that fails part way leaves no copy behind
+            var count = Sql("SELECT COUNT(*) FROM km_tests");
+            var bad = new[] { new { TestId = 1, CenterId = 1, InstructorId = 1, Day = 5, Month = 0, Year = 2027 }, new { TestId = 99, CenterId = 1, InstructorId = 1, Day = 5, Month = 0, Year = 2027 } };
+            Assert.Equal(HttpStatusCode.BadRequest, Post("api/tests/AddNewTest", bad, Token()).StatusCode);
+            Assert.Equal(count, Sql("SELECT COUNT(*) FROM km_tests"));
         }
 
         [Fact]

@@ -12,12 +12,21 @@ namespace KravMagaMobile.Tests
         public void OneDeviceLoginTellsNewDeviceSameDeviceAndUnknownUser()
         {
             var device = Guid.NewGuid().ToString();
-            var first = Post("api/users/onedevicelogin", new { UserId = 3, UserType = "Instructor", DeviceId = device }).Ok();
+            var login = new { UserId = 3, UserType = "Instructor", DeviceId = device };
+            Assert.Equal(HttpStatusCode.Unauthorized, Post("api/users/onedevicelogin", login).StatusCode);
+            var token = Token("inst2", "pass2");
+            var first = Post("api/users/onedevicelogin", login, token).Ok();
             Assert.Equal(301, first.GetProperty("statusCode").GetInt32());
-            Assert.Equal(device, Sql("SELECT DEV_ID FROM km_instructors WHERE ID = 3"));
-            var again = Post("api/users/onedevicelogin", new { UserId = 3, UserType = "Instructor", DeviceId = device }).Ok();
+            Assert.Equal(device, Sql("SELECT DEV_ID FROM km_instructors WHERE ID = 2"));
+            Assert.NotEqual(device, Sql("SELECT DEV_ID FROM km_instructors WHERE ID = 3"));
+            var again = Post("api/users/onedevicelogin", login, token).Ok();
             Assert.Equal(200, again.GetProperty("statusCode").GetInt32());
-            Assert.Equal(HttpStatusCode.NotFound, Post("api/users/onedevicelogin", new { UserId = 999, DeviceId = device }).StatusCode);
+
+            var name = "gone" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            Sql($"INSERT INTO km_instructors (F_NAME, USERNAME, PASSWORD) VALUES ('Gone', '{name}', 'p')");
+            var gone = Token(name, "p");
+            Sql($"DELETE FROM km_instructors WHERE USERNAME = '{name}'");
+            Assert.Equal(HttpStatusCode.NotFound, Post("api/users/onedevicelogin", login, gone).StatusCode);
         }
 
         [Fact]
@@ -28,6 +37,10 @@ namespace KravMagaMobile.Tests
             Assert.StartsWith("me-", name);
             Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(Root, "src", "Images", "Profiles", name)));
             Assert.Equal(name, Sql("SELECT PROFILE_PIC FROM km_instructors WHERE ID = 2"));
+
+            var script = new { FILENAME = "me.aspx", FILETYPE = "text/plain", FILEASBASE64 = Convert.ToBase64String(new byte[] { 1 }), USERTYPE = "Instructor" };
+            Assert.Equal(HttpStatusCode.BadRequest, Post("api/users/uploadprofilepic", script, Token("inst2", "pass2")).StatusCode);
+            Assert.Empty(Directory.GetFiles(Path.Combine(Root, "src", "Images", "Profiles"), "*.aspx"));
         }
 
         [Fact]

@@ -82,8 +82,13 @@ namespace KravMagaMobile.Controllers
         [HttpPost]
         [Authorize]
         [Route("attendance/saveattendance")]
-        public IHttpActionResult SaveAttendance([FromBody] Attendance attendance)
+        public IHttpActionResult SaveAttendance([FromBody] Attendance attendance, int userId)
         {
+            if (attendance == null)
+            {
+                return BadRequest("No attendance was sent.");
+            }
+            attendance.InstructorId = userId;
 
             string SMTP_UserName = System.Web.Configuration.WebConfigurationManager.AppSettings["SMTP_UserName"].ToString();
             string SMTP_Password = System.Web.Configuration.WebConfigurationManager.AppSettings["SMTP_Password"].ToString();
@@ -158,7 +163,11 @@ namespace KravMagaMobile.Controllers
                     email.Subject = "KravMaga - Attendance Report";
                     email.IsBodyHtml = true;
                     email.Body = emailbody;
-                    client.Send(email);
+                    using (client)
+                    using (email)
+                    {
+                        client.Send(email);
+                    }
 
                 }
 

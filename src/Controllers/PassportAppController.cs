@@ -47,7 +47,7 @@ namespace KravMagaMobile.Controllers
                 {
                     return BadRequest("User not found");
                 }
-                var getTestLevels = contex.km_test_student_results.Where(x => x.TEST_ID == testStudent.TEST_ID)
+                var getTestLevels = contex.km_test_student_results.Where(x => x.TEST_ID == testStudent.TEST_ID && x.TEST_STUDENT_ID == testStudent.ID)
                     .Select(c => new
                     {
                         c.ID,
@@ -127,6 +127,15 @@ namespace KravMagaMobile.Controllers
             }
 
             return BadRequest("level not found");
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                contex.Dispose();
+            }
+            base.Dispose(disposing);
         }
 
         public class TestData

@@ -135,6 +135,7 @@ namespace KravMagaMobile.Controllers
                 var host = WebConfigurationManager.AppSettings["EmailHost"].ToString();
                 int port = Convert.ToInt32(WebConfigurationManager.AppSettings["Port"]);
                 bool ssl = Convert.ToBoolean(WebConfigurationManager.AppSettings["EnableSSL"]);
+                var resetUrl = WebConfigurationManager.AppSettings["ResetPasswordUrl"].ToString();
                 var user = contex.v_users.FirstOrDefault(s => s.USERNAME == userName);
                 if (user == null)
                 {
@@ -148,10 +149,16 @@ namespace KravMagaMobile.Controllers
                     MailAddress toMailAddress = new MailAddress(user.EMAIL);
                     MailMessage message = new MailMessage(fromMailAddress, toMailAddress);
                     SmtpClient smtpClient = new SmtpClient();
+                    byte[] bytes = new byte[4];
+                    using (var rng = RandomNumberGenerator.Create())
+                    {
+                        rng.GetBytes(bytes);
+                    }
+                    string randomString = (111111 + BitConverter.ToUInt32(bytes, 0) % 888888).ToString();
 
                     message.IsBodyHtml = true;
                     message.Subject = "KravMaga - Forgot Password";
-                    message.Body = "<html><head><title>Forgot Password</title></head><body><p>Hello " + user.F_NAME + ",</p><p>You have requesed for the password. </p><p>Password:<b> " + user.PASSWORD + "</b></p><p>Regards,Admin</p></body></html>";
+                    message.Body = "<html><head><title>Forgot Password</title></head><body><p>Hello " + user.F_NAME + ",</p><p>You have requesed for the password. </p><p>Please Click on below link to reset it.</p><p><a href='" + resetUrl.Replace("{token}", EnryptString(randomString + user.USERNAME + randomString)) + "'>Click Here</a></p><p>Regards,Admin</p></body></html>";
                     smtpClient.Port = port;
                     smtpClient.Host = host;
                     smtpClient.EnableSsl = ssl;
@@ -160,7 +167,7 @@ namespace KravMagaMobile.Controllers
                     {
                         smtpClient.Send(message);
                         result.Status = true;
-                        result.msg = "User available, Password sent on user's email.";
+                        result.msg = "User available, Reset password link sent on user's email.";
                     }
                     catch (SmtpFailedRecipientsException ex)
                     {
@@ -173,6 +180,8 @@ namespace KravMagaMobile.Controllers
                                 result.msg = result.msg + "Delivery failed - retrying in 5 seconds.";
                                 System.Threading.Thread.Sleep(5000);
                                 smtpClient.Send(message);
+                                result.Status = true;
+                                result.msg = "User available, Reset password link sent on user's email.";
                             }
                             else
                             {
@@ -453,7 +462,7 @@ namespace KravMagaMobile.Controllers
                             check_result.FREE_TEXT = "";
                         }
                         check_result.LOCKED = (item.LOCKED.HasValue && item.LOCKED.Value);
-                        check_result.FAIL = item.FAIL.Value;
+                        check_result.FAIL = item.FAIL.HasValue && item.FAIL.Value;
                         if (!isExistRecord)
                         {
                             contex.km_test_student_results.Add(check_result);
@@ -463,7 +472,11 @@ namespace KravMagaMobile.Controllers
                         // Added for save File
                         if(item.FILES != null && item.FILES.Count > 0)
                         {
-                            SaveFileForResults(item.FILES, check_result.ID);
+                            var saved = SaveFileForResults(item.FILES, check_result.ID);
+                            if (saved != "OK")
+                            {
+                                return BadRequest(saved);
+                            }
                         }
                     }
 
@@ -634,8 +647,11 @@ namespace KravMagaMobile.Controllers
                                 MailAddress toMailAddress = new MailAddress(sendEmail);
 
                                 MailMessage message = new MailMessage(fromMailAddress, toMailAddress);
-                                MailAddress ccMailAddress = new MailAddress(sendEmailAdd);
-                                message.To.Add(ccMailAddress);
+                                if (!string.IsNullOrEmpty(sendEmailAdd))
+                                {
+                                    MailAddress ccMailAddress = new MailAddress(sendEmailAdd);
+                                    message.To.Add(ccMailAddress);
+                                }
 
                                 if (!string.IsNullOrEmpty(fromEmailAdd))
                                 {
@@ -648,7 +664,11 @@ namespace KravMagaMobile.Controllers
                                 message.Subject = "KravMaga - your test results";
                             message.IsBodyHtml = true;
                             message.Body = msgText;
-                                smtpClient.Send(message);
+                                using (smtpClient)
+                                using (message)
+                                {
+                                    smtpClient.Send(message);
+                                }
                             }
                         }
                     }
@@ -664,13 +684,18 @@ namespace KravMagaMobile.Controllers
         [HttpGet]
         [Authorize]
         [Route("getTestResults/{testId}")]
-        public IHttpActionResult GetTestResults(int testId)
+        public IHttpActionResult GetTestResults(int testId, int userId)
         {
             ResultResponseModel resultResponse = new ResultResponseModel();
             try
             {
+                tests.GetTestInfo(userId, testId, 1);
                 resultResponse = tests.GetTestResults(testId);
                 
+            }
+            catch (UnauthorizedAccessException)
+            {
+                return Unauthorized();
             }
             catch (Exception e)
             {
@@ -745,7 +770,7 @@ namespace KravMagaMobile.Controllers
                     {
 
                         var fileName = Path.GetFileNameWithoutExtension(file.FILENAME) + "-" +
-                                 DateTime.Now.ToString().Replace("/", "").Replace(":", "").Replace(" ", "")
+                                 Guid.NewGuid().ToString("N")
                                  + Path.GetExtension(file.FILENAME);
                     
                         string path = filepath + fileName;
@@ -767,7 +792,7 @@ namespace KravMagaMobile.Controllers
                         contex.SaveChanges();
                     }
                 } catch(Exception ex) {
-
+                    return ex.Message;
                 }
             }
             return "OK";
@@ -784,7 +809,14 @@ namespace KravMagaMobile.Controllers
                     return "";
                 }
                 decrypted = System.Text.ASCIIEncoding.ASCII.GetString(b);
-                return decrypted;
+                // the token carries the time it was made: a reset link expires after a day
+                string[] parts = decrypted.Split(new[] { '|' }, 2);
+                long issued;
+                if (parts.Length < 2 || !long.TryParse(parts[0], out issued) || new DateTime(issued, DateTimeKind.Utc) < DateTime.UtcNow.AddDays(-1))
+                {
+                    return "";
+                }
+                return parts[1];
             }
             catch (FormatException)
             {
@@ -802,7 +834,7 @@ namespace KravMagaMobile.Controllers
 
         public string EnryptString(string strEncrypted)
         {
-            byte[] b = System.Text.ASCIIEncoding.ASCII.GetBytes(strEncrypted);
+            byte[] b = System.Text.ASCIIEncoding.ASCII.GetBytes(DateTime.UtcNow.Ticks + "|" + strEncrypted);
             string encrypted = Convert.ToBase64String(System.Web.Security.MachineKey.Protect(b, "ResetPassword"));
             return encrypted;
         }
@@ -881,6 +913,16 @@ namespace KravMagaMobile.Controllers
                 _connection.Close();
                 return false;
             }
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                contex.Dispose();
+                _connection.Dispose();
+            }
+            base.Dispose(disposing);
         }
 
         public class NewStudent

@@ -38,6 +38,7 @@ namespace KravMagaMobile.Controllers
 
             try
             {
+                tests.GetTestInfo(CurrentUserId(), TestId, 1);
                 List<km_test_student> students = contex.km_test_student.Where(r => r.TEST_ID == TestId).ToList();
                 var stuList = new List<KravMagaMobile.ModelView.TestStudentsViewModel>();
                 foreach (var i in students)
@@ -51,6 +52,10 @@ namespace KravMagaMobile.Controllers
                     stuList.Add(st);
                 }
                 return Ok(stuList);
+            }
+            catch (UnauthorizedAccessException)
+            {
+                return Unauthorized();
             }
             catch (Exception err)
             {
@@ -69,7 +74,7 @@ namespace KravMagaMobile.Controllers
                         into empDept
                         where e.ID == TestId
                         from d in empDept.DefaultIfEmpty()
-                        select new { Name1 = e.NAME, Description1 = e.DESCRIPTION, Center = e.CENTER, UID1 = e.UID, TDate = e.TEST_DATE }).ToList();
+                        select new { Name1 = e.NAME, Description1 = e.DESCRIPTION, Center = e.CENTER, UID1 = e.UID, TDate = e.TEST_DATE }).ToList().Distinct();
 
             var result = new List<KravMagaMobile.ModelView.TestDataViewModel>();
             foreach (var i in test)
@@ -232,6 +237,8 @@ namespace KravMagaMobile.Controllers
         [Route("AddNewTest")]
         public IHttpActionResult addNewTest([FromBody] List<AddTest> NewTest)
         {
+            // a test is copied whole or not at all
+            var transaction = contex.Database.BeginTransaction();
             try
             {
                 //*****  These variables store the test id, center id and instructor id. Used when creating new tests.*/
@@ -282,8 +289,11 @@ namespace KravMagaMobile.Controllers
                         contex.SaveChanges();
 
                         KravMagaMobile.DAL.km_test_level_data td = contex.km_test_level_data.FirstOrDefault(p => p.TEST_LEVEL_ID == TemplateLevelID && p.LANG == newtest.Lang);
-                        contex.Entry(td).State = System.Data.Entity.EntityState.Added;
-                        td.TEST_LEVEL_ID = TempTestLevel.ID;
+                        if (td != null)
+                        {
+                            contex.Entry(td).State = System.Data.Entity.EntityState.Added;
+                            td.TEST_LEVEL_ID = TempTestLevel.ID;
+                        }
                        
 
                         try
@@ -293,6 +303,7 @@ namespace KravMagaMobile.Controllers
                         catch (System.Data.Entity.Validation.DbEntityValidationException err)
                         {
                             String Error = err.Message;
+                            throw;
                         }
 
 
@@ -343,11 +354,13 @@ namespace KravMagaMobile.Controllers
                     newTests.Add(new NewTest() { TestId = editTemplateTest.ID, CenterId = newtest.CenterId, InstructorId = newtest.InstructorId });
                 }
 
+                transaction.Commit();
                 return Ok(newTests);
 
             }
             catch (Exception e)
             {
+                transaction.Rollback();
                 return BadRequest();
 
             }
@@ -355,6 +368,15 @@ namespace KravMagaMobile.Controllers
         }
 
 
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                contex.Dispose();
+            }
+            base.Dispose(disposing);
+        }
 
         #region Models
 
@@ -367,7 +389,7 @@ namespace KravMagaMobile.Controllers
             }
             catch
             {
-
+                throw;
             }
         }
         public class Test_Data

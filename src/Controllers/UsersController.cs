@@ -3,6 +3,7 @@ using KravMagaMobile.BLL.Services.interfaces;
 using KravMagaMobile.Models;
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Web;
@@ -15,22 +16,22 @@ namespace KravMagaMobile.Controllers
     public class UsersController : ApiController
     {
         public IUsers users;
+        private static readonly string[] ImageExtensions = { ".jpg", ".jpeg", ".png", ".gif", ".bmp", ".webp" };
         public UsersController(IUsers users)
         {
             this.users = users;
         }
 
-        [AllowAnonymous]
         [HttpPost]
         [Route("onedevicelogin")]
-        public HttpResponseMessage OneDeviceLogin([FromBody] OneDeviceLogin deviceLogin)
+        public HttpResponseMessage OneDeviceLogin([FromBody] OneDeviceLogin deviceLogin, int userId)
         {
-            var userCheck = users.GetUserById(deviceLogin.UserId);
+            var userCheck = users.GetUserById(userId);
             if (userCheck != null)
             {
                 if (userCheck.DeviceId != deviceLogin.DeviceId)
                 {
-                    users.UpdateDeviceId(deviceLogin.UserId, userCheck.DeviceId, deviceLogin.DeviceId, userCheck.UserType);
+                    users.UpdateDeviceId(userId, userCheck.DeviceId, deviceLogin.DeviceId, userCheck.UserType);
 
                     return Request.CreateResponse(HttpStatusCode.OK, new ResponseMessage
                     { StatusCode = 301, Message = "New Device Login Successfully" });
@@ -60,9 +61,13 @@ namespace KravMagaMobile.Controllers
             try
             {
 
+                if (!ImageExtensions.Contains(Path.GetExtension(file.FILENAME).ToLowerInvariant()))
+                {
+                    return BadRequest("Only image files can be uploaded.");
+                }
                 string path = System.Web.Hosting.HostingEnvironment.MapPath("/Images/Profiles/");
                 FileExt = Path.GetFileNameWithoutExtension(file.FILENAME) + "-"
-                    + DateTime.Now.ToString().Replace("/", "").Replace(":", "").Replace(" ", "")
+                    + Guid.NewGuid().ToString("N")
                     + Path.GetExtension(file.FILENAME);
                 string _FilePath = path + FileExt;
 

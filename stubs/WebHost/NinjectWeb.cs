@@ -57,6 +57,7 @@ namespace Ninject.Web.WebApi.OwinHost
                         await next();
                     else
                         await WriteResponse(context, response);
+                    request.DisposeRequestResources();
                 }
             });
         }
