@@ -1,6 +1,4 @@
 // Stand-in for Microsoft.Owin.Cors: CORS headers and preflight answers on the OWIN pipeline.
-using System;
-using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.Owin.Cors;
 
