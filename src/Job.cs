@@ -27,7 +27,7 @@ namespace KravMagaMobile
                             .Select(firebase1 => new FireBase { DeviceId = firebase1.DeviceId, UserId = firebase1.UserId.Value, UserType = firebase1.UserType })
                             .FirstOrDefault();
 
-                        if (firebase != null && NotifyAsync(firebase.DeviceId, "Krav Maga Notification", notification.Message))
+                        if (firebase != null && Notify(firebase.DeviceId, "Krav Maga Notification", notification.Message))
                         {
                             ctx.km_notification.Find(notification.Id).IS_SENT = true;
                             ctx.SaveChanges();
@@ -46,7 +46,7 @@ namespace KravMagaMobile
             return System.Threading.Tasks.Task.CompletedTask;
         }
 
-        public bool NotifyAsync(string to, string title, string body)
+        public bool Notify(string to, string title, string body)
         {
 
             try

@@ -6,7 +6,7 @@ namespace KravMagaMobile
 {
     public class Scheduler
     {
-        public void Start(string date)
+        public void Start(string cronSchedule)
         {
             // get a scheduler
             IScheduler sched = StdSchedulerFactory.GetDefaultScheduler().Result;
@@ -18,7 +18,7 @@ namespace KravMagaMobile
             // Trigger the job to run for the given cron schedule
             ITrigger trigger = TriggerBuilder.Create()
               .WithIdentity("IDGJob", "IDG")
-              .WithCronSchedule(date)
+              .WithCronSchedule(cronSchedule)
               .WithPriority(1)
               .Build();
 
