@@ -56,7 +56,7 @@ namespace KravMagaMobile.Controllers
         public IHttpActionResult UploadProfilePic([FromBody] FileToUpload file, int userId)
         {
 
-            String FileExt = string.Empty;
+            String fileName = string.Empty;
             ProfilePicResponse response = new ProfilePicResponse();
             try
             {
@@ -66,24 +66,24 @@ namespace KravMagaMobile.Controllers
                     return BadRequest("Only image files can be uploaded.");
                 }
                 string path = System.Web.Hosting.HostingEnvironment.MapPath("/Images/Profiles/");
-                FileExt = Path.GetFileNameWithoutExtension(file.FILENAME) + "-"
+                fileName = Path.GetFileNameWithoutExtension(file.FILENAME) + "-"
                     + Guid.NewGuid().ToString("N")
                     + Path.GetExtension(file.FILENAME);
-                string _FilePath = path + FileExt;
+                string filePath = path + fileName;
 
                 file.FILEASBASE64 = file.FILEASBASE64.Substring(file.FILEASBASE64.IndexOf(",") + 1);
                 file.FILEASBYTEARRAY = Convert.FromBase64String(file.FILEASBASE64);
 
-                using (FileStream _FileStrem = new
-                FileStream(_FilePath, FileMode.CreateNew))
+                using (FileStream fileStream = new
+                FileStream(filePath, FileMode.CreateNew))
                 {
-                    _FileStrem.Write(file.FILEASBYTEARRAY, 0, file.FILEASBYTEARRAY.Length);
+                    fileStream.Write(file.FILEASBYTEARRAY, 0, file.FILEASBYTEARRAY.Length);
                 }
 
-                var result = users.UpdateProfilePic(userId, file.USERTYPE, FileExt);
+                var result = users.UpdateProfilePic(userId, file.USERTYPE, fileName);
                 if (result)
                 {
-                    response.FilePath = FileExt;
+                    response.FilePath = fileName;
                     return Ok(response);
 
                 }
