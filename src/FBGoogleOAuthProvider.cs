@@ -85,11 +85,11 @@ namespace KravMagaMobile
             // Finding all the auth extra properties and adding them to the response parameters.
             // The element could be seen in the api response
 
-            var l = context.Properties.Dictionary.Where(p => !p.Key.StartsWith(".")).ToList();
-            foreach (var x in l)
+            var properties = context.Properties.Dictionary.Where(p => !p.Key.StartsWith(".")).ToList();
+            foreach (var p in properties)
             {
-                context.AdditionalResponseParameters.Add(x.Key, x.Value);
-                context.Properties.Dictionary.Remove(x.Key);
+                context.AdditionalResponseParameters.Add(p.Key, p.Value);
+                context.Properties.Dictionary.Remove(p.Key);
             }
 
             return Task.FromResult<object>(null);
