@@ -71,20 +71,20 @@ namespace KravMagaMobile.Controllers
             //********** GENERAL ***********/
             var test = (from e in contex.km_tests
                         join ed in contex.km_test_instructor on e.ID equals ed.TEST_ID
-                        into empDept
+                        into testInstructors
                         where e.ID == TestId
-                        from d in empDept.DefaultIfEmpty()
-                        select new { Name1 = e.NAME, Description1 = e.DESCRIPTION, Center = e.CENTER, UID1 = e.UID, TDate = e.TEST_DATE }).ToList().Distinct();
+                        from d in testInstructors.DefaultIfEmpty()
+                        select new { Name = e.NAME, Description = e.DESCRIPTION, Center = e.CENTER, UID = e.UID, TestDate = e.TEST_DATE }).ToList().Distinct();
 
             var result = new List<KravMagaMobile.ModelView.TestDataViewModel>();
             foreach (var i in test)
             {
                 KravMagaMobile.ModelView.TestDataViewModel p = new ModelView.TestDataViewModel();
-                p.Name = i.Name1;
-                p.Description = i.Description1;
+                p.Name = i.Name;
+                p.Description = i.Description;
                 p.Center = i.Center;
-                p.UID = i.UID1;
-                p.TestDate = i.TDate;
+                p.UID = i.UID;
+                p.TestDate = i.TestDate;
                 result.Add(p);
             }
 
@@ -197,7 +197,7 @@ namespace KravMagaMobile.Controllers
                     {
                         var testTechnics = from testlevel in contex.v_test_levels
                                            join test_level_fail in contex.v_level_fails on testlevel.ID equals test_level_fail.TEST_LEVEL_ID
-                                           into empDept
+                                           into levelFails
                                            where testlevel.TEST_ID == Template.ID && testlevel.LANG == Lang
                                            orderby testlevel.SORT
                                            select new BLL.Models.Technique()
@@ -208,7 +208,7 @@ namespace KravMagaMobile.Controllers
                                                Id = testlevel.ID,
                                                Name = testlevel.NAME,
                                                Score = testlevel.RATE,
-                                               Mistakes = empDept.Where(x => x.LANG == Lang).Select(mistake => new BLL.Models.Mistake()
+                                               Mistakes = levelFails.Where(x => x.LANG == Lang).Select(mistake => new BLL.Models.Mistake()
                                                {
                                                    Id = mistake.ID,
                                                    Name = mistake.NAME
@@ -300,9 +300,8 @@ namespace KravMagaMobile.Controllers
                         {
                             contex.SaveChanges();
                         }
-                        catch (System.Data.Entity.Validation.DbEntityValidationException err)
+                        catch (System.Data.Entity.Validation.DbEntityValidationException)
                         {
-                            String Error = err.Message;
                             throw;
                         }
 
