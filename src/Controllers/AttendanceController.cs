@@ -55,8 +55,7 @@ namespace KravMagaMobile.Controllers
         {
             int UserId = 0;
             var identity = (ClaimsIdentity)base.RequestContext.Principal.Identity;       
-            var userId =
-                int.TryParse(
+            int.TryParse(
                     identity.Claims.FirstOrDefault(p => p.Type == "sub").Value,
                     out UserId);
             return Ok(_groups.GetStudentsByGroupId(groupId, UserId));

@@ -467,7 +467,7 @@ namespace KravMagaMobile.Controllers
                         {
                             contex.km_test_student_results.Add(check_result);
                         }
-                        var savedChanges = contex.SaveChanges();
+                        contex.SaveChanges();
 
                         // Added for save File
                         if(item.FILES != null && item.FILES.Count > 0)

@@ -93,11 +93,7 @@ namespace KravMaga.Controllers
                                 }
                                 var res = await PostDic(Request, WebConfigurationManager.AppSettings["LowProfileURL"]);
 
-                                var s = res;
-
-                                var st = HttpUtility.UrlDecode(s);
-
-                                var responseParams = new NameValueCollection(HttpUtility.ParseQueryString(s));
+                                var responseParams = new NameValueCollection(HttpUtility.ParseQueryString(res));
 
                                 if (responseParams["ResponseCode"] == "0") //no error code found
                                 {
@@ -200,11 +196,7 @@ namespace KravMaga.Controllers
                 }
                 var res = await PostDic(Request, WebConfigurationManager.AppSettings["LowProfileURL"]);
 
-                var s = res;
-
-                var st = HttpUtility.UrlDecode(s);
-
-                var responseParams = new NameValueCollection(HttpUtility.ParseQueryString(s));
+                var responseParams = new NameValueCollection(HttpUtility.ParseQueryString(res));
 
                 if (responseParams["ResponseCode"] == "0") //no error code found
                 {
@@ -249,8 +241,6 @@ namespace KravMaga.Controllers
                     var responseResult = await httpClient.GetAsync(GetURL);
 
                     var s = await responseResult.Content.ReadAsStringAsync();
-
-                    var st = HttpUtility.UrlDecode(s);
 
                     var responseParams = new NameValueCollection(HttpUtility.ParseQueryString(s));
 
