@@ -350,10 +350,10 @@ namespace KravMagaMobile.Controllers
                     if (test.StudentInfo != null && test.StudentInfo.Count > 0)
                     {
                         newStudents.AddRange(test.StudentInfo.Where(x => x.StudentId > 0).ToList());
-                        var existingStudents = test.StudentInfo.Where(x => x.StudentId == 0).ToList();
-                        if (existingStudents != null && existingStudents.Count > 0)
+                        var studentsToCreate = test.StudentInfo.Where(x => x.StudentId == 0).ToList();
+                        if (studentsToCreate != null && studentsToCreate.Count > 0)
                         {
-                            foreach (var student in existingStudents)
+                            foreach (var student in studentsToCreate)
                             {
                                 var newStudent = new StudentDTO
                                 {
@@ -379,17 +379,17 @@ namespace KravMagaMobile.Controllers
                         foreach (var student in newStudents)
                         {
 
-                            var newtest = new TestStudent();
-                            newtest.Fail = student.Fail;
-                            newtest.FreeText = student.FreeText;
-                            newtest.InstEmail = "";
-                            newtest.InstName = "";
-                            newtest.Present = student.Present;
-                            newtest.SentEmail = false;
-                            newtest.ShirtNum = student.ShirtNum.HasValue ? student.ShirtNum.Value : 1;
-                            newtest.StudentId = student.StudentId;
-                            newtest.TestId = test.TestId;
-                            var testStudentId = tests.AddUpdateStudent(newtest);
+                            var testStudent = new TestStudent();
+                            testStudent.Fail = student.Fail;
+                            testStudent.FreeText = student.FreeText;
+                            testStudent.InstEmail = "";
+                            testStudent.InstName = "";
+                            testStudent.Present = student.Present;
+                            testStudent.SentEmail = false;
+                            testStudent.ShirtNum = student.ShirtNum.HasValue ? student.ShirtNum.Value : 1;
+                            testStudent.StudentId = student.StudentId;
+                            testStudent.TestId = test.TestId;
+                            var testStudentId = tests.AddUpdateStudent(testStudent);
                             result.Add(new StudentID { LocalId = student.LocalId, ServerId = testStudentId });
                         }
                     }                    
@@ -573,10 +573,10 @@ namespace KravMagaMobile.Controllers
                                 sb.Append("<div style=\"float:left;width:70px;border-right:1px solid #B0B2BB;min-height:50px;display:table;\"><div style=\"display:table-cell;vertical-align:middle;min-height:50px;\">" + (SubItem.FAIL ? "Fail" : "Mistake") + "</div></div>");
                                 if (reason == null || reason == "")
                                 {
-                                    var levels = contex.km_test_level_fails.Where(r => r.ID == SubItem.TEST_LEVEL_FAIL_ID).FirstOrDefault();
-                                    if(levels != null)
+                                    var levelFail = contex.km_test_level_fails.Where(r => r.ID == SubItem.TEST_LEVEL_FAIL_ID).FirstOrDefault();
+                                    if(levelFail != null)
                                     {
-                                        reason = levels.NAME;
+                                        reason = levelFail.NAME;
                                     }
                                     else
                                     {
@@ -603,24 +603,24 @@ namespace KravMagaMobile.Controllers
                             }
                             var testResultInfo = item.km_students.F_NAME + " " + item.km_students.L_NAME + " / Total Points: " + totalPoints.ToString("N2") + " - " + result;
                             var sendEmail = "";
-                            var getTestData = contex.km_test_instructor.Where(r => r.TEST_ID == TestId).FirstOrDefault();
-                            if (getTestData != null)
+                            var testInstructor = contex.km_test_instructor.Where(r => r.TEST_ID == TestId).FirstOrDefault();
+                            if (testInstructor != null)
                             {
-                                if (getTestData.km_instructors.IS_DEFAULT_EMAIL_ENABLE == true)
+                                if (testInstructor.km_instructors.IS_DEFAULT_EMAIL_ENABLE == true)
                                 {
-                                    fromEmailAdd = getTestData.km_instructors.DEFAULT_EMAIL;
+                                    fromEmailAdd = testInstructor.km_instructors.DEFAULT_EMAIL;
                                 }
                                 else
                                 {
-                                    fromEmailAdd = getTestData.km_instructors.EMAIL;
+                                    fromEmailAdd = testInstructor.km_instructors.EMAIL;
                                 }
-                                sendEmailAdd = getTestData.km_instructors.EMAIL;
+                                sendEmailAdd = testInstructor.km_instructors.EMAIL;
                             }
                             if (item.km_students.DEFAULT_EMAIL != null && item.km_students.DEFAULT_EMAIL == true)
                             {
-                                if (getTestData != null)
+                                if (testInstructor != null)
                                 {
-                                    sendEmail = getTestData.km_instructors.EMAIL;
+                                    sendEmail = testInstructor.km_instructors.EMAIL;
                                 }
                                 else
                                 {
@@ -658,8 +658,8 @@ namespace KravMagaMobile.Controllers
                                     MailAddress toMailAddress1 = new MailAddress(fromEmailAdd);
                                     message.To.Add(toMailAddress1);
                                 }
-                                MailAddress BccMailAddress = new MailAddress(To2);
-                                message.CC.Add(BccMailAddress);
+                                MailAddress adminMailAddress = new MailAddress(To2);
+                                message.CC.Add(adminMailAddress);
 
                                 message.Subject = "KravMaga - your test results";
                             message.IsBodyHtml = true;
