@@ -23,8 +23,8 @@ namespace KravMagaMobile
                 {
                     foreach (var notification in notificationDatas)
                     {
-                        FireBase firebase = ctx.km_firebase_data.Where(firebase1 => firebase1.UserId == notification.UserId)
-                            .Select(firebase1 => new FireBase { DeviceId = firebase1.DeviceId, UserId = firebase1.UserId.Value, UserType = firebase1.UserType })
+                        FireBase firebase = ctx.km_firebase_data.Where(data => data.UserId == notification.UserId)
+                            .Select(data => new FireBase { DeviceId = data.DeviceId, UserId = data.UserId.Value, UserType = data.UserType })
                             .FirstOrDefault();
 
                         if (firebase != null && Notify(firebase.DeviceId, "Krav Maga Notification", notification.Message))
