@@ -296,14 +296,7 @@ namespace KravMagaMobile.Controllers
                         }
                        
 
-                        try
-                        {
-                            contex.SaveChanges();
-                        }
-                        catch (System.Data.Entity.Validation.DbEntityValidationException)
-                        {
-                            throw;
-                        }
+                        contex.SaveChanges();
 
 
 
@@ -381,15 +374,8 @@ namespace KravMagaMobile.Controllers
 
         private void SetTestDate(AddTest NewTest, km_tests Test)
         {
-            try
-            {
-                Test.TEST_DATE = new DateTime(NewTest.Year, NewTest.Month + 1, NewTest.Day);
-                contex.SaveChanges();
-            }
-            catch
-            {
-                throw;
-            }
+            Test.TEST_DATE = new DateTime(NewTest.Year, NewTest.Month + 1, NewTest.Day);
+            contex.SaveChanges();
         }
         public class Test_Data
         {
