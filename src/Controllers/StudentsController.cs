@@ -81,16 +81,7 @@ namespace KravMagaMobile.Controllers
             }
             else
             {
-                int random;
-                using (var rng = RandomNumberGenerator.Create())
-                {
-                    byte[] bytes = new byte[4];
-                    rng.GetBytes(bytes);
-                    random = 111111 + (int)(BitConverter.ToUInt32(bytes, 0) % 888888);
-                }
-                string randomString = random.ToString();
-                string passwordToken = randomString + user.USERNAME + randomString;
-                var enryptedToken = EnryptString(passwordToken);
+                var enryptedToken = NewPasswordToken(user.USERNAME);
                 MailMessage mail = new MailMessage();
                 SmtpClient client = new SmtpClient(host);
                 mail.IsBodyHtml = true;
@@ -149,16 +140,10 @@ namespace KravMagaMobile.Controllers
                     MailAddress toMailAddress = new MailAddress(user.EMAIL);
                     MailMessage message = new MailMessage(fromMailAddress, toMailAddress);
                     SmtpClient smtpClient = new SmtpClient();
-                    byte[] bytes = new byte[4];
-                    using (var rng = RandomNumberGenerator.Create())
-                    {
-                        rng.GetBytes(bytes);
-                    }
-                    string randomString = (111111 + BitConverter.ToUInt32(bytes, 0) % 888888).ToString();
 
                     message.IsBodyHtml = true;
                     message.Subject = "KravMaga - Forgot Password";
-                    message.Body = "<html><head><title>Forgot Password</title></head><body><p>Hello " + user.F_NAME + ",</p><p>You have requesed for the password. </p><p>Please Click on below link to reset it.</p><p><a href='" + resetUrl.Replace("{token}", EnryptString(randomString + user.USERNAME + randomString)) + "'>Click Here</a></p><p>Regards,Admin</p></body></html>";
+                    message.Body = "<html><head><title>Forgot Password</title></head><body><p>Hello " + user.F_NAME + ",</p><p>You have requesed for the password. </p><p>Please Click on below link to reset it.</p><p><a href='" + resetUrl.Replace("{token}", NewPasswordToken(user.USERNAME)) + "'>Click Here</a></p><p>Regards,Admin</p></body></html>";
                     smtpClient.Port = port;
                     smtpClient.Host = host;
                     smtpClient.EnableSsl = ssl;
@@ -830,6 +815,21 @@ namespace KravMagaMobile.Controllers
             {
                 return "";
             }
+        }
+
+        // a reset token: the user name between two random six-digit numbers, as the resets read it
+        private string NewPasswordToken(string userName)
+        {
+            int random;
+            using (var rng = RandomNumberGenerator.Create())
+            {
+                byte[] bytes = new byte[4];
+                rng.GetBytes(bytes);
+                random = 111111 + (int)(BitConverter.ToUInt32(bytes, 0) % 888888);
+            }
+            string randomString = random.ToString();
+            string passwordToken = randomString + userName + randomString;
+            return EnryptString(passwordToken);
         }
 
         public string EnryptString(string strEncrypted)
